@@ -15,6 +15,14 @@ namespace UpImage
         gif
     }
 
+    //输入输出配置
+    public class ImageIoConfig          // 公有类ImageIoConfig，用于存储图像集合输入输出的配置信息
+    {
+        public string inPath;           // 输入目录（含子目录）
+        public string outPath;          // 输出目录，保持输入的子目录结构
+        public SaveEnum saveType;       // 命名方式：undef保留原名，ID按保存顺序编号1、2、3…
+        public FormatEnum formatType;   // 输出格式：NO保留原格式
+    }
     //logo和水印配置
     public class ImageLogoConfig         // 公有类ImageLogoConfig，用于存储图像水印的配置信息
     {
