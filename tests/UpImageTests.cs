@@ -21,7 +21,7 @@ namespace UpImage
 
         string Draw(string name, int w, int h, Color c, ImageFormat f)
         {
-            string p = Path.Combine(In, name);
+            string p = Path.Combine(dir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             using (Bitmap b = new Bitmap(w, h))
             {
@@ -56,8 +56,8 @@ namespace UpImage
         [Fact]
         public void Start_BatchesFolderWithSubfolders()
         {
-            Draw("a.png", 40, 30, Color.Red, ImageFormat.Png);
-            Draw("sub/b.JPG", 30, 40, Color.Green, ImageFormat.Jpeg);
+            Draw("in/a.png", 40, 30, Color.Red, ImageFormat.Png);
+            Draw("in/sub/b.JPG", 30, 40, Color.Green, ImageFormat.Jpeg);
             File.WriteAllText(Path.Combine(In, "notes.txt"), "x");
 
             var (rc, lines) = Main(In, Out);
@@ -72,7 +72,7 @@ namespace UpImage
         [Fact]
         public void Start_SetsNamedValuesOfEveryConfig()
         {
-            Draw("a.jpg", 400, 200, Color.Red, ImageFormat.Jpeg);
+            Draw("in/a.jpg", 400, 200, Color.Red, ImageFormat.Jpeg);
 
             var (rc, lines) = Main(In, Out, "outBianType=3", "outBian=50", "formatType=png", "saveType=ID", "isTianjia=false", "logaodaxiao=0.5");
 
@@ -112,7 +112,7 @@ namespace UpImage
         [InlineData(3, 200, 400, 25, 50)]
         public void Resize_FollowsOutBianType(int type, int w, int h, int outW, int outH)
         {
-            Draw("a.png", w, h, Color.Red, ImageFormat.Png);
+            Draw("in/a.png", w, h, Color.Red, ImageFormat.Png);
             ImageBatchConfig ibc = Batch();
             ibc.outBianType = type;
             ibc.outWidth = 100;
@@ -139,13 +139,7 @@ namespace UpImage
         {
             ImageBatchConfig ibc = Batch();
             ibc.ilc.isTianjia = true;
-            ibc.ilc.logopath = Path.Combine(dir, "logo.png");
-            using (Bitmap b = new Bitmap(w, h))
-            {
-                using (Graphics g = Graphics.FromImage(b))
-                    g.Clear(Color.Blue);
-                b.Save(ibc.ilc.logopath, ImageFormat.Png);
-            }
+            ibc.ilc.logopath = Draw("logo.png", w, h, Color.Blue, ImageFormat.Png);
             return ibc;
         }
 
@@ -156,7 +150,7 @@ namespace UpImage
         [InlineData(true, 0f, true, 0f, true, 0, 0, 40, 20)]           // 大小随图片：高100×0.2
         public void Watermark_IsPlacedAndSized(bool fx, float px, bool fy, float py, bool daxiao, int x, int y, int w, int h)
         {
-            Draw("a.png", 200, 100, Color.Red, ImageFormat.Png);
+            Draw("in/a.png", 200, 100, Color.Red, ImageFormat.Png);
             ImageBatchConfig ibc = LogoBatch(20, 10);
             ibc.ilc.fangxiangX = fx;
             ibc.ilc.posScaleX = px;
@@ -172,7 +166,7 @@ namespace UpImage
         [Fact]
         public void Watermark_IndexedGifIsConvertedBeforeDrawing()
         {
-            Draw("a.gif", 200, 100, Color.Red, ImageFormat.Gif);
+            Draw("in/a.gif", 200, 100, Color.Red, ImageFormat.Gif);
             ImageBatchConfig ibc = LogoBatch(20, 10);
             ibc.ilc.fangxiangX = ibc.ilc.fangxiangY = true;
             ibc.ilc.posScaleX = ibc.ilc.posScaleY = 0;
@@ -201,7 +195,7 @@ namespace UpImage
         [InlineData(200, 200, 100, 100, 1)] // 等于边界时保留
         public void SizeFilter_SkipsImagesOutOfBounds(int minW, int maxW, int minH, int maxH, int saved)
         {
-            Draw("a.png", 200, 100, Color.Red, ImageFormat.Png);
+            Draw("in/a.png", 200, 100, Color.Red, ImageFormat.Png);
             ImageBatchConfig ibc = Batch();
             ibc.isMinImgW = minW > 0; ibc.minImgW = minW;
             ibc.isMaxImgW = maxW > 0; ibc.maxImgW = maxW;
@@ -219,7 +213,7 @@ namespace UpImage
         [InlineData(FormatEnum.gif, "a.gif")]
         public void Format_ConvertsAndGivesItsExtension(FormatEnum type, string saved)
         {
-            Draw("a.bmp", 20, 10, Color.Red, ImageFormat.Bmp);
+            Draw("in/a.bmp", 20, 10, Color.Red, ImageFormat.Bmp);
             ImageFormat format = new[] { ImageFormat.Bmp, ImageFormat.Jpeg, ImageFormat.Png, ImageFormat.Gif }[(int)type];
             ImageBatchConfig ibc = Batch();
             ibc.outFormat = type == FormatEnum.NO ? null : format;
@@ -256,9 +250,9 @@ namespace UpImage
         [Fact]
         public void Naming_IdNumbersSavedFilesAndOutputInsideInputIsNotReadBack()
         {
-            Draw("a.png", 10, 10, Color.Red, ImageFormat.Png);
-            Draw("b.png", 10, 10, Color.Red, ImageFormat.Png);
-            Draw("c.png", 10, 10, Color.Red, ImageFormat.Png);
+            Draw("in/a.png", 10, 10, Color.Red, ImageFormat.Png);
+            Draw("in/b.png", 10, 10, Color.Red, ImageFormat.Png);
+            Draw("in/c.png", 10, 10, Color.Red, ImageFormat.Png);
             string outDir = Path.Combine(In, "out");
 
             Assert.Equal(3, Run(Batch(), new ImageIoConfig { inPath = In, outPath = outDir, saveType = SaveEnum.ID }));
@@ -268,8 +262,8 @@ namespace UpImage
         [Fact]
         public void Errors_UnreadableImageAndUnwritablePathGoOn()
         {
-            Draw("a.png", 10, 10, Color.Red, ImageFormat.Png);
-            Draw("b.png", 10, 10, Color.Red, ImageFormat.Png);
+            Draw("in/a.png", 10, 10, Color.Red, ImageFormat.Png);
+            Draw("in/b.png", 10, 10, Color.Red, ImageFormat.Png);
             File.WriteAllText(Path.Combine(In, "broken.jpg"), "not an image");
             Directory.CreateDirectory(Path.Combine(Out, "a.png"));
 
