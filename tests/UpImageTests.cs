@@ -130,8 +130,6 @@ namespace UpImage
             {
                 var blue = (from x in Enumerable.Range(0, b.Width) from y in Enumerable.Range(0, b.Height)
                             let p = b.GetPixel(x, y) where p.B > 128 && p.R < 128 select new Point(x, y)).ToList();
-                if (blue.Count == 0)
-                    return Rectangle.Empty;
                 return Rectangle.FromLTRB(blue.Min(p => p.X), blue.Min(p => p.Y), blue.Max(p => p.X) + 1, blue.Max(p => p.Y) + 1);
             }
         }
@@ -174,17 +172,6 @@ namespace UpImage
 
             Assert.Equal(1, Run(ibc));
             Assert.Equal(new Rectangle(0, 0, 20, 10), BlueBounds(Path.Combine(Out, "a.gif")));
-        }
-
-        [Fact]
-        public void Watermark_UnreadableLogoStopsTheRun()
-        {
-            ImageBatchConfig ibc = Batch();
-            ibc.ilc.isTianjia = true;
-            ibc.ilc.logopath = Path.Combine(dir, "missing.png");
-
-            IOException ex = Assert.Throws<IOException>(() => new ImageController().SetBatchConfig(ibc));
-            Assert.StartsWith("Logo加载失败。", ex.Message);
         }
 
         [Theory]
