@@ -16,11 +16,11 @@ namespace UpImage
         private ImageLogoConfig _ilc;        // 私有ImageLogoConfig类型的实例_ilc
         private ImageBatchConfig _ibc;       // 私有ImageBatchConfig类型的实例_ibc
         private Image _runImage;             // 私有Image类型的实例_runImage，当前正在处理的图像
-        private Image wetaImage;             // 私有Image类型的实例wetaImage，水印图像
+        private Image logoImage;             // 私有Image类型的实例logoImage，水印图像
         private float _logoScale;            // 私有浮点数类型的实例_logoScale，水印的宽高比
 
         private ImageFormat _runRawFormat;   // 私有ImageFormat类型的实例_runRawFormat，当前图像的原始格式
-        ImageCodecInfo jpegCodeInfo;         // 私有ImageCodecInfo类型的实例jpegCodeInfo，JPEG图像编码信息
+        ImageCodecInfo jpegCodecInfo;        // 私有ImageCodecInfo类型的实例jpegCodecInfo，JPEG图像编码信息
         EncoderParameters jpegEncoderParameters = new EncoderParameters(1); // 私有类型的实例
 
         bool isChange = true;                // bool类型的实例变量isChange，默认为true，表示图像尚未经过缩放或添加水印
@@ -32,7 +32,7 @@ namespace UpImage
             {
                 if (info[i].FormatDescription.Equals("JPEG"))
                 {
-                    jpegCodeInfo = info[i];
+                    jpegCodecInfo = info[i];
                     break;
                 }
             }
@@ -74,21 +74,21 @@ namespace UpImage
         }
         public void SetLogo(Stream imgLogoRead)           // SetLogo方法，用于设置水印图像数据，并计算水印的宽高比
         {
-            if (wetaImage != null)
+            if (logoImage != null)
             {
-                wetaImage.Dispose();
-                wetaImage = null;
+                logoImage.Dispose();
+                logoImage = null;
             }
-            wetaImage = Image.FromStream(imgLogoRead);
-            wetaImage = (Image)wetaImage.Clone();
+            logoImage = Image.FromStream(imgLogoRead);
+            logoImage = (Image)logoImage.Clone();
             //流必须维持到整个引用期间。 从 Stream 构造 Image 时，必须将流的生存期至少延长到创建 Image 为止。
-            _logoScale = (float)wetaImage.Width / wetaImage.Height;
+            _logoScale = (float)logoImage.Width / logoImage.Height;
         }
         /// <summary>
         /// 缩小图片尺寸，根据配置
         /// </summary>
         /// <returns>是否成功</returns>
-        public bool SouFang()                              // SouFang方法，用于缩小输入图像的尺寸，并替换为修改后的图像
+        public bool SuoFang()                              // SuoFang方法，用于缩小输入图像的尺寸，并替换为修改后的图像
         {
             int width;
             int height;
@@ -149,8 +149,8 @@ namespace UpImage
             double height, width;
             if (!_ilc.isDaxiaoBi)
             {
-                height = wetaImage.Height;
-                width = wetaImage.Width;
+                height = logoImage.Height;
+                width = logoImage.Width;
             }
             else if (_runImage.Width < _runImage.Height)
             {
@@ -172,12 +172,12 @@ namespace UpImage
             float y = getPos(_runImage.Height, _ilc.fangxiangY, _ilc.posScaleY, (int)height);
 
             Rectangle r = new Rectangle((int)x, (int)y, (int)width, (int)height);
-            g.DrawImage(wetaImage, r );
+            g.DrawImage(logoImage, r );
             g.Dispose();
             isChange = false;
             return true;
         }
-        private int getPos(int biancheng, bool fangxiang, float scale, int bianchang_logao)
+        private int getPos(int bianchang, bool fangxiang, float scale, int bianchang_logo)
         {
             double a;
             if (scale > 1)
@@ -186,19 +186,19 @@ namespace UpImage
             }
             else
             {
-                a = biancheng * scale;
+                a = bianchang * scale;
             }
             if (!fangxiang)
             {
-                a = biancheng - a - bianchang_logao;
+                a = bianchang - a - bianchang_logo;
             }
             if (a < 0)
             {
                 a = 0;
             }
-            if (a > biancheng - bianchang_logao)
+            if (a > bianchang - bianchang_logo)
             {
-                a = biancheng - bianchang_logao;
+                a = bianchang - bianchang_logo;
             }
             return (int)a;
         }
@@ -236,7 +236,7 @@ namespace UpImage
             if (outformat.Equals(ImageFormat.Jpeg))
             {
                 //如果启用Jpeg质量优化，其他格式是无损的
-                _runImage.Save(imgStream, jpegCodeInfo, jpegEncoderParameters);
+                _runImage.Save(imgStream, jpegCodecInfo, jpegEncoderParameters);
                 return;
             }
             else

@@ -75,7 +75,7 @@ namespace UpImage
                     continue;
                 }
                 if (isSuofang)
-                    imgBatch.SouFang();        //缩放
+                    imgBatch.SuoFang();        //缩放
                 if (isLogo)
                     imgBatch.AddLogo();        //加水印
 
