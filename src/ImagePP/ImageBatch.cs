@@ -23,7 +23,7 @@ namespace UpImage
         ImageCodecInfo jpegCodecInfo;        // 私有ImageCodecInfo类型的实例jpegCodecInfo，JPEG图像编码信息
         EncoderParameters jpegEncoderParameters = new EncoderParameters(1); // 私有类型的实例
 
-        bool isChange = true;                // bool类型的实例变量isChange，默认为true，表示图像尚未经过缩放或添加水印
+        bool isUnchanged = true;             // bool类型的实例变量isUnchanged，默认为true，表示图像尚未经过缩放或添加水印
 
         public ImageBatch()                  // ImageBatch类的构造函数，用于初始化对象
         {
@@ -69,7 +69,7 @@ namespace UpImage
             if (_ibc.isMaxImgH && img.Height > _ibc.maxImgH)  //最大高度
                 return false;
             _runImage = img;
-            isChange = true;
+            isUnchanged = true;
             return true;
         }
         public void SetLogo(Stream imgLogoRead)           // SetLogo方法，用于设置水印图像数据，并计算水印的宽高比
@@ -132,7 +132,7 @@ namespace UpImage
             g.Dispose();
             _runImage.Dispose();
             _runImage = newImage;
-            isChange = false;
+            isUnchanged = false;
             return true;
         }
         public bool AddLogo()                              // AddLogo方法，用于在输入图像上添加水印，并返回是否成功
@@ -174,7 +174,7 @@ namespace UpImage
             Rectangle r = new Rectangle((int)x, (int)y, (int)width, (int)height);
             g.DrawImage(logoImage, r );
             g.Dispose();
-            isChange = false;
+            isUnchanged = false;
             return true;
         }
         private int getPos(int bianchang, bool fangxiang, float scale, int bianchang_logo)
@@ -241,7 +241,7 @@ namespace UpImage
             }
             else
             {
-                if (isChange)
+                if (isUnchanged)
                     _runImage = (Image)_runImage.Clone();
                 //未经处理的图片仍依赖源图片流，需要克隆一份再保存
             }
