@@ -41,9 +41,8 @@ namespace UpImage
         {
             _ibc = ibc;
             _ilc = ibc.ilc;
-            EncoderParameter jpegEncoderParameter =
-                new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)ibc.jpegQty);
-            jpegEncoderParameters.Param[0] = jpegEncoderParameter;
+            jpegEncoderParameters.Param[0] =
+                new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, ibc.jpegQty);
         }
         /// <summary>
         /// 添加后张照片，并检查格式等
@@ -101,11 +100,11 @@ namespace UpImage
                 case 1:
                     width = _ibc.outWidth;
                     height = (int)
-                        (((double)_runImage.Height / (double)_runImage.Width) * _ibc.outWidth);
+                        (((double)_runImage.Height / _runImage.Width) * _ibc.outWidth);
                     break;
                 case 2:
                     width = (int)
-                        (((double)_runImage.Width / (double)_runImage.Height) * _ibc.outHeight);
+                        (((double)_runImage.Width / _runImage.Height) * _ibc.outHeight);
                     height = _ibc.outHeight;
                     break;
                 case 3:
@@ -113,13 +112,13 @@ namespace UpImage
                     {
                         width = _ibc.outBian;
                         height = (int)
-                            (((double)_runImage.Height / (double)_runImage.Width) * width);
+                            (((double)_runImage.Height / _runImage.Width) * width);
                     }
                     else
                     {
                         height = _ibc.outBian;
                         width = (int)
-                            (((double)_runImage.Width / (double)_runImage.Height) * height);
+                            (((double)_runImage.Width / _runImage.Height) * height);
                     }
                     break;
                 default:
@@ -168,10 +167,10 @@ namespace UpImage
                 return false;
 
 
-            float x = getPos(_runImage.Width, _ilc.fangxiangX, _ilc.posScaleX, (int)width);
-            float y = getPos(_runImage.Height, _ilc.fangxiangY, _ilc.posScaleY, (int)height);
+            int x = getPos(_runImage.Width, _ilc.fangxiangX, _ilc.posScaleX, (int)width);
+            int y = getPos(_runImage.Height, _ilc.fangxiangY, _ilc.posScaleY, (int)height);
 
-            Rectangle r = new Rectangle((int)x, (int)y, (int)width, (int)height);
+            Rectangle r = new Rectangle(x, y, (int)width, (int)height);
             g.DrawImage(logoImage, r );
             g.Dispose();
             isUnchanged = false;

@@ -55,12 +55,10 @@ namespace UpImage
                 }
 
                 Stream imgRead = null;                        // imgRead变量，用于存储读取文件的流对象
-                bool b;                                       // b变量，用于存储imgPath是否符合图像批处理的要求
                 try
                 {
                     imgRead = File.Open(imgPath, FileMode.Open, FileAccess.Read);
-                    b = imgBatch.SetImage(imgRead);
-                    if (!b)
+                    if (!imgBatch.SetImage(imgRead))          // imgPath不符合图像批处理的要求时跳过
                     {
                         if (imgRead != null)
                             imgRead.Dispose();
