@@ -202,7 +202,7 @@ namespace UpImage
             return (int)a;
         }
         private static PixelFormat[] indexedPixelFormats = 
-            {PixelFormat.Undefined, PixelFormat.Undefined,
+            {PixelFormat.Undefined,
                    PixelFormat.Format16bppArgb1555, PixelFormat.Format1bppIndexed,
                    PixelFormat.Format4bppIndexed, PixelFormat.Format8bppIndexed};
         /// <summary>
